@@ -9,13 +9,12 @@ namespace K3Unified
     /// <summary>Objects become Dictionary&lt;string, object&gt;, arrays List&lt;object&gt;, numbers double.</summary>
     public static class Json
     {
-        const int MAX_DEPTH = 256;   // deeper nesting is refused instead of overflowing the stack
 
         public static object Parse(string text)
         {
             if (text == null) throw new FormatException("JSON: no text");
             int i = 0;
-            object v = Value(text, ref i, 0);
+            object v = Value(text, ref i);
             Ws(text, ref i);
             if (i != text.Length) throw Bad(i);
             return v;
@@ -48,9 +47,8 @@ namespace K3Unified
             i += w.Length;
         }
 
-        static object Value(string s, ref int i, int depth)
+        static object Value(string s, ref int i)
         {
-            if (depth > MAX_DEPTH) throw Bad(i);
             Ws(s, ref i);
             if (i >= s.Length) throw Bad(i);
             char c = s[i];
@@ -67,7 +65,7 @@ namespace K3Unified
                     Ws(s, ref i);
                     if (i >= s.Length || s[i] != ':') throw Bad(i);
                     i++;
-                    d[key] = Value(s, ref i, depth + 1);   // a repeated key keeps the last value
+                    d[key] = Value(s, ref i);   // a repeated key keeps the last value
                     Ws(s, ref i);
                     if (i < s.Length && s[i] == ',') { i++; continue; }
                     if (i < s.Length && s[i] == '}') { i++; return d; }
@@ -81,7 +79,7 @@ namespace K3Unified
                 if (i < s.Length && s[i] == ']') { i++; return a; }
                 while (true)
                 {
-                    a.Add(Value(s, ref i, depth + 1));
+                    a.Add(Value(s, ref i));
                     Ws(s, ref i);
                     if (i < s.Length && s[i] == ',') { i++; continue; }
                     if (i < s.Length && s[i] == ']') { i++; return a; }
