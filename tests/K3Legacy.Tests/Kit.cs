@@ -10,6 +10,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
+// The launcher keeps its data folder and logs in static fields, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace K3Unified.Tests
 {
     internal static class Kit
