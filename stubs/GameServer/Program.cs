@@ -30,17 +30,17 @@ namespace K3Stubs
                 else if (args[i] == "--tunnel-port") tunnel = int.Parse(args[i + 1]);
             }
 
-            Listen(port, false);
-            if (tunnel > 0 && tunnel != port) Listen(tunnel, false);
-            if (login > 0) Listen(login, true);
+            Listen(port);
+            if (tunnel > 0 && tunnel != port) Listen(tunnel);
+            if (login > 0) LoginPort(login);
             Console.WriteLine("GameServer: serving " + site + " on http://127.0.0.1:" + port + "/"
                 + (tunnel > 0 ? ", tunnel port " + tunnel : "") + (login > 0 ? ", login port " + login : ""));
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
 
-        // One accepting thread per port; the login port only accepts and closes.
-        private static void Listen(int port, bool loginOnly)
+        // One accepting thread per port.
+        private static void Listen(int port)
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, port);
             l.Start();
@@ -49,10 +49,32 @@ namespace K3Stubs
                 while (true)
                 {
                     TcpClient c = l.AcceptTcpClient();
-                    if (loginOnly) { c.Close(); continue; }
                     Thread h = new Thread(delegate () { Handle(c); });
                     h.IsBackground = true;
                     h.Start();
+                }
+            });
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        // The login port accepts and closes while api/status.php says the server is online, so
+        // editing that file turns the server off for the launcher's login probe too.
+        private static void LoginPort(int port)
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, port);
+            Thread t = new Thread(delegate ()
+            {
+                bool open = false;
+                while (true)
+                {
+                    bool on = true;
+                    try { on = !File.ReadAllText(Path.Combine(site, "api", "status.php")).Replace(" ", "").Contains("\"online\":false"); }
+                    catch { }
+                    if (on && !open) { l.Start(); open = true; }
+                    else if (!on && open) { l.Stop(); open = false; }
+                    while (open && l.Pending()) l.AcceptTcpClient().Close();
+                    Thread.Sleep(200);
                 }
             });
             t.IsBackground = true;
