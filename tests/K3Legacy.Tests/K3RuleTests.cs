@@ -9,7 +9,6 @@ namespace K3Unified.Tests
 {
     public class K3RuleTests
     {
-
         [Fact]
         public void SafeRel_keeps_a_manifest_path_inside_the_game_folder()
         {
