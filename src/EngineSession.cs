@@ -1765,10 +1765,12 @@ namespace K3Unified
             if (dir.Length == 0 || !core.OwnFolder())
             { Say("ยังไม่มีโฟลเดอร์เกม " + profile.Title + "\nไม่มีอะไรให้ถอนการติดตั้ง (เกมของเซิร์ฟอื่นไม่ถูกแตะต้อง)", "ถอนการติดตั้ง", K3Icon.Info); return; }
 
+            Process[] procs = new Process[0];
             try
             {
                 // Removing a running game is not attempted: its exe would not let the file go anyway.
-                foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(game)))
+                procs = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(game));
+                foreach (Process p in procs)
                 {
                     string ex = null; try { ex = p.MainModule.FileName; } catch { }
                     if (ex != null && ex.StartsWith(dir + "\\", StringComparison.OrdinalIgnoreCase))
@@ -1776,6 +1778,7 @@ namespace K3Unified
                 }
             }
             catch { }
+            finally { foreach (Process p in procs) p.Dispose(); }
 
             UninstallPlan plan;
             try { plan = PlanUninstall(); }
@@ -1807,10 +1810,12 @@ namespace K3Unified
             }
 
             int stuck = 0;
-            using (HoldFolder(dir))                                    // stops this launcher from re-filling it midway
+            using (IDisposable hold = HoldFolder(dir))                 // stops this launcher from re-filling it midway
             {
                 foreach (string f in plan.Files)
                 {
+                    // The held lock file cannot be deleted while open; closing the hold deletes it.
+                    if (hold != null && LegacyLogic.SamePath(f, Path.Combine(dir, "launcher.lock"))) continue;
                     // Every path is checked again right before it is deleted, since the list was
                     // built earlier.
                     if (KeepForLauncher(f) || core.ForeignReason(f) != null || !K3.Under(f, dir)) continue;   // final gate

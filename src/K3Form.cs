@@ -63,6 +63,9 @@ namespace K3Unified {
       MouseLeave += delegate { hover = false; down = false; Invalidate(); };
       MouseDown += delegate(object o, MouseEventArgs e) { if (e.Button == MouseButtons.Left) { down = true; Invalidate(); } };
       MouseUp += delegate { down = false; Invalidate(); };
+      // The border shows focus, so it is redrawn when focus comes or goes.
+      GotFocus += delegate { Invalidate(); };
+      LostFocus += delegate { Invalidate(); };
     }
 
     public void NotifyDefault(bool value) { isDefault = value; Invalidate(); }

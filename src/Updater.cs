@@ -583,23 +583,26 @@ namespace K3Unified
         {
             long done = 0; int n = 0;
             Downloaded = 0; Downloading = todo.Count > 0;
-            foreach (FileEntry f in todo)
+            try
             {
-                Check(); n++;
-                Say("ดาวน์โหลด " + n + "/" + todo.Count + " : " + f.path);
-                string dest = SafePath(f.path);
-                if (Refused(f.path, dest))
-                { done += f.size; continue; }
-                Download(f.url, dest, f.size, f.sha256, done, total);
-                done += f.size;
-                Downloaded++;
-                // The cache entry is keyed on the new file's size and mtime and stored with the
-                // manifest hash, which FetchFile has just verified. It is saved after each file so
-                // that an interrupted run keeps the work already done.
-                cache[CacheKey(f.path, dest)] = f.sha256.ToLowerInvariant();
-                SaveCache(cache);
+                foreach (FileEntry f in todo)
+                {
+                    Check(); n++;
+                    Say("ดาวน์โหลด " + n + "/" + todo.Count + " : " + f.path);
+                    string dest = SafePath(f.path);
+                    if (Refused(f.path, dest))
+                    { done += f.size; continue; }
+                    Download(f.url, dest, f.size, f.sha256, done, total);
+                    done += f.size;
+                    Downloaded++;
+                    // The cache entry is keyed on the new file's size and mtime and stored with the
+                    // manifest hash, which FetchFile has just verified. It is saved after each file so
+                    // that an interrupted run keeps the work already done.
+                    cache[CacheKey(f.path, dest)] = f.sha256.ToLowerInvariant();
+                    SaveCache(cache);
+                }
             }
-            Downloading = false;
+            finally { Downloading = false; }
             string suffix;
             lock (Rejected) suffix = Rejected.Count == 0 ? "" : LauncherFolderSkips > 0
                     ? "  (อัปเดตไม่ครบ: ไฟล์เกม " + LauncherFolderSkips + " ไฟล์ยังเป็นรุ่นเก่า เพราะตัวเปิดเกมอยู่ในโฟลเดอร์เกม)"
