@@ -64,7 +64,7 @@ namespace K3Unified
                     // dropped, not trimmed.
                     try { if (File.Exists(path) && new FileInfo(path).Length > 512L * 1024) File.Delete(path); }
                     catch { }
-                    // The text is passed through MITETOR.Scrub before it is written, as in the
+                    // The text is passed through K3.Scrub before it is written, as in the
                     // error box in Main.
                     File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + K3.Scrub(s) + "\r\n", Encoding.UTF8);
                 }
@@ -75,7 +75,7 @@ namespace K3Unified
         // The assembly version, or empty when it cannot be read.
         static string VersionText()
         {
-            try { Version v = Assembly.GetExecutingAssembly().GetName().Version; return v.ToString(); }
+            try { return Assembly.GetExecutingAssembly().GetName().Version.ToString(); }
             catch { return ""; }
         }
 
@@ -87,8 +87,8 @@ namespace K3Unified
             ShellFonts.Startup();
             // Per-monitor DPI awareness is asked for first; the older call is the fallback.
             bool dpiOk = false;
-            // CreateDirectory... no: A missing entry point throws on older Windows, and the catch
-            // lets the older call run instead.
+            // A missing entry point throws on older Windows, and the catch lets the older call
+            // run instead.
             try { dpiOk = SetProcessDpiAwarenessContext(new IntPtr(-4)); } catch { }
             if (!dpiOk) { try { SetProcessDPIAware(); } catch { } }
             Application.EnableVisualStyles();
@@ -193,7 +193,7 @@ namespace K3Unified
 
                 LegacyForm welcome = new LegacyForm(
                     LegacyProfile.Legacy(),
-                    delegate(ServerProfile p, IEngineHost h) { return (IServerEngine)new EngineSession(p, h, ""); },
+                    delegate(ServerProfile p, IEngineHost h) { return new EngineSession(p, h, ""); },
                     cfg,
                     VersionText());
                 // Disposing the form after Run returns happens before the finally releases the
