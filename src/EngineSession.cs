@@ -55,7 +55,7 @@ namespace K3Unified
 
         BarMode barMode = BarMode.Idle;
         int players = -1;
-        int statusKind = 0;
+        int statusKind = ST_NORMAL;
         string label = "";
         double progress;
         volatile int onlineAdd = -1;              // display-only inflation for this startup instance
@@ -67,7 +67,7 @@ namespace K3Unified
         bool fetching;
         bool installAfterFetch;
         List<NewsItem> news = new List<NewsItem>();
-        string game = "3KGame.exe";
+        string game = DEFAULT_GAME;
         string website;
         string registerUrl;
         int loginPort;
@@ -257,7 +257,7 @@ namespace K3Unified
             updateFailed = false; skipped = false; playEnabled = false;
             barMode = BarMode.Idle; progress = 0;
             speedText = ""; label = ""; speedWin.Clear();
-            statusText = ""; statusKind = 0;
+            statusText = ""; statusKind = ST_NORMAL;
             // Restore this folder's own preference, or the new-install default when it
             // has never been chosen here.
             autoUpd = core.AutoUpdate();
@@ -320,17 +320,18 @@ namespace K3Unified
         public int OnlineAdd { get { return onlineAdd; } }
 
         // ---- the download button: pause / resume / cancel -----------------------
-        // 0 = nothing to control, 1 = downloading, 2 = stopping, 3 = paused.
+        // One of the DownloadCtl states: none, running, stopping or paused.
         public int DownloadControl
         {
             get
             {
-                if (disposed) return 0;
-                // While a stop is winding down (stopUp == up) the state is 2 whatever the transfer
-                // flag says. A run that is only checking files reports 0, so it offers no pause.
-                if (up != null) return stopUp != up ? (up.Downloading ? 1 : 0) : 2;
-                if (paused && !fetching && !gating) return 3;
-                return 0;
+                if (disposed) return DownloadCtl.DL_NONE;
+                // While a stop is winding down (stopUp == up) the state is stopping whatever the
+                // transfer flag says. A run that is only checking files reports none, so it offers
+                // no pause.
+                if (up != null) return stopUp != up ? (up.Downloading ? DownloadCtl.DL_RUNNING : DownloadCtl.DL_NONE) : DownloadCtl.DL_STOPPING;
+                if (paused && !fetching && !gating) return DownloadCtl.DL_PAUSED;
+                return DownloadCtl.DL_NONE;
             }
         }
         /// <summary>Pause mid-download - same as Stop, but the page reads
@@ -349,7 +350,7 @@ namespace K3Unified
             if (up == null && paused)
             {
                 paused = false; stopped = true;
-                SetStatus(T_DL_CANCELLED, 0); holdStatus = true;
+                SetStatus(T_DL_CANCELLED, ST_NORMAL); holdStatus = true;
                 SetBar(BarMode.Idle);
                 UpdatePlay(); Touch();
                 return;
@@ -371,7 +372,7 @@ namespace K3Unified
             // partial file to keep.
             if (!u.Downloading) return;
             stopUp = u; stopPause = pause;
-            SetStatus(pause ? T_DL_PAUSING : T_DL_CANCELLING, 0);
+            SetStatus(pause ? T_DL_PAUSING : T_DL_CANCELLING, ST_NORMAL);
             try { u.Cancel(); } catch { }
             Touch();
         }
@@ -397,7 +398,7 @@ namespace K3Unified
             // The only place paused is set from a run. stopPause records which of pause or cancel
             // won.
             stopped = true; paused = stopPause;
-            SetStatus(paused ? T_DL_PAUSED : T_DL_CANCELLED, 0); holdStatus = true;
+            SetStatus(paused ? T_DL_PAUSED : T_DL_CANCELLED, ST_NORMAL); holdStatus = true;
             SetBar(paused ? BarMode.Progress : BarMode.Idle);
             UpdatePlay(); Touch(); CheckServer();
             return true;
@@ -632,7 +633,7 @@ namespace K3Unified
                 // Dropping gateThen means a late GateStep has nothing left to run.
                 gating = false; gateThen = null;
                 if (gateTimer != null) gateTimer.Stop();
-                SetStatus(T_PLAY_CANCELLED, 0); holdStatus = true;
+                SetStatus(T_PLAY_CANCELLED, ST_NORMAL); holdStatus = true;
                 UpdatePlay(); Touch();
             }
             if (up != null && playUp == up)
@@ -1153,7 +1154,7 @@ namespace K3Unified
             }
             d.AddText(sb.ToString().TrimEnd('\n'), null, Theme.Cream);
             d.AddText("อัปเดต = โหลดไฟล์ใหม่ตอนนี้ (แนะนำ)\nข้าม เข้าเกมเลย = เข้าเกมด้วยไฟล์เดิมในเครื่อง ถ้าล็อกอินไม่ได้หรือเกมผิดปกติ ให้ปิดเกมแล้วกด F5 ที่ตัวเปิดเกม\nโหลดแพตช์เอง = เปิดหน้าเว็บโหลดไฟล์แพตช์ (.zip) ไปแตกทับในโฟลเดอร์เกมเอง", K3.F(8.25f), Theme.Dim);
-            d.Tag = (object)d.AddCheck("อัปเดตอัตโนมัติทุกครั้งที่เปิด (ไม่ต้องถามอีก)", auto);
+            d.Tag = d.AddCheck("อัปเดตอัตโนมัติทุกครั้งที่เปิด (ไม่ต้องถามอีก)", auto);
             d.AddButton("อัปเดต", DialogResult.Yes, true);
             d.AddButton("ข้าม เข้าเกมเลย", DialogResult.No, false).Enabled = haveFiles;
             d.AddButton("โหลดแพตช์เอง", DialogResult.None, false).Click += delegate { OpenPatchPage(); };
@@ -1631,7 +1632,7 @@ namespace K3Unified
                 {
                     string t = ln.Trim();
                     // own GUID format, exactly what this source generates
-                    if (t.StartsWith("id=", System.StringComparison.Ordinal) && t.Length == 35) return t.Substring(3);
+                    if (t.StartsWith("id=", StringComparison.Ordinal) && t.Length == 35) return t.Substring(3);
                 }
             }
             catch { }
