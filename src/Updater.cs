@@ -97,7 +97,7 @@ namespace K3Unified
         private volatile bool cancelled;
         private readonly ManualResetEvent cancelEvt = new ManualResetEvent(false);
         private readonly List<HttpWebRequest> live = new List<HttpWebRequest>();
-        private readonly object mlock = new object();
+        private readonly object mirrorLock = new object();
         private Dictionary<string, string> hashCache;
         private readonly string dir;
         private readonly List<string> bases;     // base urls
@@ -144,7 +144,7 @@ namespace K3Unified
         // threads, so the switch is locked and counted by generation.
         private void NextMirror()
         {
-            lock (mlock)
+            lock (mirrorLock)
             {
                 if (bases.Count > 1)
                 {
@@ -164,7 +164,7 @@ namespace K3Unified
         {
             // Several lanes that failed on the same mirror pass the same seenGen; only the first
             // one moves on, and the rest see a newer generation and do nothing.
-            lock (mlock) { if (seenGen == mirrorGen) NextMirror(); }
+            lock (mirrorLock) { if (seenGen == mirrorGen) NextMirror(); }
         }
 
         private HttpWebRequest Req(string url, int timeout)
@@ -484,12 +484,12 @@ namespace K3Unified
                 // differs from the manifest is only recorded as skipped.
                 if (K3.ProtectedReason(full, Chan) == "launcher-folder")
                 {
-                    bool differ1;
+                    bool differs;
                     try
                     {
-                        if (!File.Exists(full)) differ1 = true;
-                        else if (f.once) differ1 = false;
-                        else if (new FileInfo(full).Length != f.size) differ1 = true;
+                        if (!File.Exists(full)) differs = true;
+                        else if (f.once) differs = false;
+                        else if (new FileInfo(full).Length != f.size) differs = true;
                         else
                         {
                             string key = CacheKey(f.path, full);
@@ -499,18 +499,18 @@ namespace K3Unified
                                 known = HashFile(full, 0, Math.Max(1, f.size));
                                 cache[key] = known;
                             }
-                            differ1 = !string.Equals(known, f.sha256, StringComparison.OrdinalIgnoreCase);
+                            differs = !string.Equals(known, f.sha256, StringComparison.OrdinalIgnoreCase);
                         }
-                    } catch (OperationCanceledException) { throw; } catch { differ1 = true; }
-                    if (differ1)
+                    } catch (OperationCanceledException) { throw; } catch { differs = true; }
+                    if (differs)
                     {
-                        bool lockd = false;
+                        bool lockTaken = false;
                         // The Rejected lock also guards StaleSkipped and LauncherFolderSkips, as
                         // it does where the summary is built.
-                        try { System.Threading.Monitor.Enter(Rejected, ref lockd);
+                        try { Monitor.Enter(Rejected, ref lockTaken);
                             if (!StaleSkipped.Contains(f.path))
                             { StaleSkipped.Add(f.path); LauncherFolderSkips = StaleSkipped.Count; }
-                        } finally { if (lockd) System.Threading.Monitor.Exit(Rejected); }
+                        } finally { if (lockTaken) Monitor.Exit(Rejected); }
                         Refused(f.path, full);
                     }
                     continue;
@@ -866,11 +866,11 @@ namespace K3Unified
                 {
                     string[] p = lines[i].Trim().Split(' ');
                     if (p.Length != 3) continue;
-                    long pos2 = long.Parse(p[1]), end = long.Parse(p[2]);
-                    if (pos2 < 0 || end > size || pos2 > end) return null;
-                    // The middle field of each line is not read. Finished ranges are dropped, so a
+                    long pos = long.Parse(p[1]), end = long.Parse(p[2]);
+                    if (pos < 0 || end > size || pos > end) return null;
+                    // The first field of each line is not read. Finished ranges are dropped, so a
                     // fully written sidecar loads as an empty list.
-                    if (pos2 < end) res.Add(new Seg { pos = pos2, end = end });
+                    if (pos < end) res.Add(new Seg { pos = pos, end = end });
                 }
                 return res;
             }
@@ -879,7 +879,7 @@ namespace K3Unified
 
         // Splits the biggest remaining space in half until there are [cap] of
         // them. Never creates a segment smaller than 1 MiB.
-        internal static void SplitSegs(List<Seg> segs) { SplitSegs(segs, 8); }
+        internal static void SplitSegs(List<Seg> segs) { SplitSegs(segs, SEG_COUNT); }
         internal static void SplitSegs(List<Seg> segs, int cap)
         {
             while (segs.Count > 0 && segs.Count < cap)
@@ -967,7 +967,7 @@ namespace K3Unified
             // remains.
             if (segs.Count == 0) return;
 
-            object L = new object();
+            object segLock = new object();
             bool abort = false, noRange = false;
             Exception error = null;
             bool abs = Absolute(rel);
@@ -977,10 +977,10 @@ namespace K3Unified
             string label = "ดาวน์โหลด " + name
                 + " (" + Math.Min(cap, segs.Count) + " สาย)";
 
-            Func<long> left = delegate { long s = 0; lock (L) foreach (Seg o in segs) s += o.end - o.pos; return s; };
+            Func<long> left = delegate { long s = 0; lock (segLock) foreach (Seg o in segs) s += o.end - o.pos; return s; };
             Action abortAll = delegate
             {
-                lock (L)
+                lock (segLock)
                 {
                     abort = true;
                     foreach (Seg o in segs)
@@ -994,7 +994,7 @@ namespace K3Unified
             Action run = delegate
             {
                 int no;
-                lock (L) no = ++segNo;
+                lock (segLock) no = ++segNo;
                 byte[] buf = new byte[65536];
                 int attempts = 0;       // consecutive re-attempts of this piece
                 long good = 0;          // bytes received since the last failure
@@ -1002,7 +1002,7 @@ namespace K3Unified
                 while (true)
                 {
                     long a, b;
-                    lock (L)
+                    lock (segLock)
                     {
                         if (abort) break;
                         if (cancelled)
@@ -1026,7 +1026,7 @@ namespace K3Unified
                         rq.AddRange(a, b - 1);
                         // The abort check and the handover are under one lock, so abortAll either
                         // sees this request or this lane stops before sending it.
-                        lock (L) { if (abort) break; at.req = rq; }
+                        lock (segLock) { if (abort) break; at.req = rq; }
                         Track(rq);
                         using (HttpWebResponse resp = (HttpWebResponse)rq.GetResponse())
                         {
@@ -1045,13 +1045,13 @@ namespace K3Unified
                                     int want;
                                     // The piece's end is read again on every loop because TakeSeg
                                     // may have cut off its upper half for another lane.
-                                    lock (L) want = (int)Math.Min(buf.Length, at.end - at.pos);
+                                    lock (segLock) want = (int)Math.Min(buf.Length, at.end - at.pos);
                                     if (want <= 0) break;
                                     if (cancelled) throw new IOException("ยกเลิกแล้ว");
                                     int n = src.Read(buf, 0, want);
                                     if (n <= 0) break;
                                     f.Write(buf, 0, n);
-                                    lock (L) at.pos += n;
+                                    lock (segLock) at.pos += n;
                                     if (attempts > 0)
                                     {
                                         good += n;
@@ -1064,20 +1064,20 @@ namespace K3Unified
                             }
                             // A body that ends early, with no abort, is a failure and is retried
                             // from at.pos.
-                            lock (L) if (at.pos < at.end && !abort) throw new IOException("ส่วนไฟล์ไม่ครบ");
+                            lock (segLock) if (at.pos < at.end && !abort) throw new IOException("ส่วนไฟล์ไม่ครบ");
                             try { rq.Abort(); } catch { }
                         }
                     }
-                    catch (NoRangeException) { lock (L) noRange = true; abortAll(); break; }
+                    catch (NoRangeException) { lock (segLock) noRange = true; abortAll(); break; }
                     catch (Exception e)
                     {
-                        lock (L) if (abort) break;
+                        lock (segLock) if (abort) break;
                         // A cancel mid-write lands here as an IOException; report it as cancellation.
-                        if (cancelled) { lock (L) { if (error == null) error = new OperationCanceledException("ยกเลิกแล้ว"); } abortAll(); break; }
+                        if (cancelled) { lock (segLock) { if (error == null) error = new OperationCanceledException("ยกเลิกแล้ว"); } abortAll(); break; }
                         if (!(e is WebException || e is IOException))
                         {
                             // Anything else cannot succeed on another connection either.
-                            lock (L) { if (error == null) error = e; }
+                            lock (segLock) { if (error == null) error = e; }
                             abortAll();
                             break;
                         }
@@ -1085,7 +1085,7 @@ namespace K3Unified
                         good = 0;
                         if (attempts >= max)
                         {
-                            lock (L) { if (error == null) error = e; }
+                            lock (segLock) { if (error == null) error = e; }
                             abortAll();
                             break;
                         }
@@ -1095,19 +1095,19 @@ namespace K3Unified
                         {
                             // Returning skips finally for the request, but the request was already
                             // cleared in the previous pass.
-                            lock (L) if (abort) return;
+                            lock (segLock) if (abort) return;
                             Thread.Sleep(100);
                         }
                     }
                     finally
                     {
-                        HttpWebRequest dead; lock (L) { dead = at.req; at.req = null; }
+                        HttpWebRequest dead; lock (segLock) { dead = at.req; at.req = null; }
                         if (dead != null) Untrack(dead);
                     }
                 }
             };
             // One thread's exception must not escape into the whole process.
-            Action trueRun = delegate
+            Action guardedRun = delegate
             {
                 try
                 {
@@ -1115,15 +1115,15 @@ namespace K3Unified
                 }
                 catch (Exception e)
                 {
-                    lock (L) { if (error == null) error = e; }
+                    lock (segLock) { if (error == null) error = e; }
                     abortAll();
                 }
             };
             // Persists the remaining pieces so an interrupted download can resume.
-            Action trueSave = delegate
+            Action saveProgress = delegate
             {
                 List<string> lines = new List<string>();
-                lock (L)
+                lock (segLock)
                 {
                     foreach (Seg o in segs)
                         if (o.pos < o.end) lines.Add(o.pos + " " + o.pos + " " + o.end);
@@ -1134,7 +1134,7 @@ namespace K3Unified
             Say(label);
             for (int i = 0; i < workers.Length; i++)
             {
-                Thread t = new Thread(new ThreadStart(trueRun)); t.IsBackground = true; t.Start(); workers[i] = t;
+                Thread t = new Thread(new ThreadStart(guardedRun)); t.IsBackground = true; t.Start(); workers[i] = t;
             }
             DateTime nextSave = DateTime.Now;
             while (true)
@@ -1144,12 +1144,12 @@ namespace K3Unified
                 Report(doneBefore + (size - left()), total);
                 // The sidecar is written about once a second, so a crash loses at most about a
                 // second of progress per lane.
-                if ((DateTime.Now - nextSave).TotalMilliseconds >= 1000) { trueSave(); nextSave = DateTime.Now; }
+                if ((DateTime.Now - nextSave).TotalMilliseconds >= 1000) { saveProgress(); nextSave = DateTime.Now; }
                 if (!working) break;
                 Thread.Sleep(150);
             }
             // A final save after all workers stop records exactly what was written.
-            trueSave();
+            saveProgress();
 
             Check();   // a cancel mid-file leaves the .seg behind for a resume
             if (noRange) throw new NoRangeException();
