@@ -54,7 +54,7 @@ namespace K3Unified
                 try { d = Path.GetFullPath(d); if (d.Length > 3) d = d.TrimEnd('\\'); } catch { }
             return d;
         }
-        public string GameDir { get { return gameDir; } set { string d = NormDir(value); gameDir = d; } }
+        public string GameDir { get { return gameDir; } set { gameDir = NormDir(value); } }
 
         // รายชื่อโฟลเดอร์ที่ไม่ใช่ของ launcher นี้ (ไม่รวมค่าว่าง)
         public List<string> Foreign()
@@ -70,7 +70,7 @@ namespace K3Unified
         public string ForeignReason(string path) { foreach (string f in Foreign()) if (K3.Under(path, f)) return "foreign-folder"; return null; }
 
         // โฟลเดอร์ที่ทับ/ซ้อนกับ dir (ถ้ามี)
-        public string NestedWith(string dir) { foreach (string pth in Foreign()) if (K3.RelationReal(dir, pth) != 0) return pth; return null; }
+        public string NestedWith(string dir) { foreach (string other in Foreign()) if (K3.RelationReal(dir, other) != 0) return other; return null; }
 
         // ---- base ที่ตอบได้ล่าสุด ----
         string goodBase;                 // อายุ GOOD_BASE_MINUTES
@@ -345,10 +345,10 @@ namespace K3Unified
                     // could not be read (null); both return -1.
                     if (!(bool)Json.Get(js, "online")) { statusOnline = false; return -1; }
                     statusOnline = true;
-                    double r0 = (double)Json.Get(js, "players");
+                    double count = (double)Json.Get(js, "players");
                     // Player counts outside 0 to 99999 are rejected as -1, not clamped; fractional
                     // values are truncated.
-                    return (r0 >= 0 && r0 < 100000) ? (int)r0 : -1;
+                    return (count >= 0 && count < 100000) ? (int)count : -1;
                 }
                 catch { }
             }

@@ -53,7 +53,7 @@ namespace K3Unified {
       SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
         | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
       Font = K3.F(9.75f, FontStyle.Bold);
-      int tw = TextRenderer.MeasureText(text, Font, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width;
+      int tw = TextRenderer.MeasureText(text, Font, Size.Empty, Theme.TF).Width;
       // The width is the text width plus 36 pixels of padding, but never less than 110. A 60-pixel
       // caption gives 110, and a 100-pixel caption gives 136. The height is always 34.
       Size = new Size(Math.Max(110, tw + 36), 34);
@@ -150,7 +150,7 @@ namespace K3Unified {
       SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
       // The control is 26 pixels wider than its text, to leave room for the 13-pixel box and the
       // gap after it.
-      Size = new Size(TextRenderer.MeasureText(text, Font, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width + 26, 22);
+      Size = new Size(TextRenderer.MeasureText(text, Font, Size.Empty, Theme.TF).Width + 26, 22);
       MouseEnter += delegate { hover = true; Invalidate(); };
       MouseLeave += delegate { hover = false; Invalidate(); };
       Click += delegate { Checked = !Checked; };

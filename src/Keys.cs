@@ -39,8 +39,8 @@ namespace K3Unified
         public string TunnelHost;
     }
 
-    /// <summary>Reads a day count: whole numbers only, cut back to 0..500; anything else
-    /// reads as 0.</summary>
+    /// <summary>Reads the number added to the online count: whole numbers only, cut back to
+    /// 0..500; anything else reads as 0.</summary>
     public static class OnlineAddRule
     {
         public const int MAX = 500;
