@@ -142,16 +142,16 @@ namespace K3Unified
             try
             {
                 if (string.IsNullOrEmpty(file) || !File.Exists(file)) return -1;
-                AssemblyName on = AssemblyName.GetAssemblyName(file);
-                if (!string.Equals(on.Name, Assembly.GetExecutingAssembly().GetName().Name, StringComparison.Ordinal)) return -1;
+                AssemblyName asm = AssemblyName.GetAssemblyName(file);
+                if (!string.Equals(asm.Name, Assembly.GetExecutingAssembly().GetName().Name, StringComparison.Ordinal)) return -1;
                 FileVersionInfo vi = FileVersionInfo.GetVersionInfo(file);
                 FileVersionInfo me = FileVersionInfo.GetVersionInfo(K3.SelfExe);
                 string product = me.ProductName ?? "";
                 if (product.Length == 0 || product != (vi.ProductName ?? "")) return -1;
                 // The file version's private part must equal the assembly revision. Revision 0 is
                 // refused, because OwnBuild reports 0 when the version cannot be read.
-                if (on.Version == null || on.Version.Revision <= 0 || vi.FilePrivatePart != on.Version.Revision) return -1;
-                return on.Version.Revision;
+                if (asm.Version == null || asm.Version.Revision <= 0 || vi.FilePrivatePart != asm.Version.Revision) return -1;
+                return asm.Version.Revision;
             }
             catch { return -1; }
         }
